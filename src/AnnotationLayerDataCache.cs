@@ -1,0 +1,73 @@
+using System;
+using System.ComponentModel;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
+using System.Linq;
+using System.Threading; 
+
+namespace Rendario.Applications.Perseus.Common.Manager
+{
+	/// <summary>
+	/// Variant that only caches layers that are IAnnotationLayer; other layers get null and are
+	/// never cached.
+	/// </summary>
+	public class AnnotationLayerDataCache<T> : LayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+	{
+		public AnnotationLayerDataCache(Guid pluginGuid, IServiceFactory serviceFactory)
+			: base(pluginGuid, serviceFactory)
+		{
+
+		}
+
+		#region Private Methods
+		protected override T GetParameters(ILayer layer, bool createIfNotExist)
+		{
+			lock (cache)
+			{
+				var annotLayer = layer as IAnnotationLayer;
+
+				if (annotLayer == null)
+				{
+					return default(T);
+				}
+
+				if (!cache.Keys.Contains(annotLayer))
+				{
+					// A fresh T built when nothing is stored is queued for saving, so it reaches
+					// the store on the next save timer run.
+					T param = configProvider.GetLayerData<T>(pluginGuid, annotLayer);
+
+					if (param == null)
+					{
+						if (createIfNotExist)
+						{
+							param = new T();
+							bool lockTaken = false;
+							try
+							{
+								Monitor.Enter(saveQueue, ref lockTaken);
+								if (!saveQueue.Keys.Contains(annotLayer))
+								{
+									saveQueue.Add(annotLayer, param);
+								}
+							}
+							finally
+							{
+								if (lockTaken) Monitor.Exit(saveQueue);
+							}
+						}
+						else
+						{
+							return null; 
+						}
+					}
+
+					cache.Add(annotLayer, param);
+					param.PropertyChanged += acqParams_PropertyChanged;							
+				}
+
+				 return cache[annotLayer];				
+			}
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,196 @@
+using System;
+using System.ComponentModel;
+using System.Linq; 
+using Rendario.Applications.Perseus.Common.Config;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
+using System.Threading; 
+using System.Collections.Generic;
+using System.Timers;
+using Rendario.Logging;
+
+namespace Rendario.Applications.Perseus.Common.Manager
+{
+	/// <summary>
+	/// Per-layer plugin data, keyed by layer reference. Changes are saved together 5 seconds after
+	/// the last property change, and layers no longer in the layer manager are dropped from the
+	/// cache 5 seconds after that change too.
+	/// </summary>
+	public class LayerDataCache<T> : ILayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+	{
+		protected Dictionary<ILayer, T> cache;
+		protected Dictionary<ILayer, T> saveQueue;
+		protected IServiceFactory serviceFactory;
+
+		protected IConfigDataProvider configProvider;
+		protected Guid pluginGuid;
+
+		private System.Timers.Timer saveTimer;
+		private System.Timers.Timer invalidateCache; 
+		public LayerDataCache(Guid pluginGuid, IServiceFactory serviceFactory)
+		{
+			this.pluginGuid = pluginGuid;
+			this.serviceFactory = serviceFactory;
+
+			cache = new Dictionary<ILayer, T>();
+			saveQueue = new Dictionary<ILayer, T>();
+
+			saveTimer = new System.Timers.Timer(5000);
+			saveTimer.Elapsed += saveTimer_Elapsed;
+			// One-shot timer; it is restarted on each change, so rapid edits give one save.
+			saveTimer.AutoReset = false;
+
+            
+			configProvider = new CachingConfigXmlProvider(serviceFactory);
+
+			invalidateCache = new System.Timers.Timer(5000);
+			invalidateCache.Elapsed += new ElapsedEventHandler((sender, args) =>
+			{
+				invalidateCache.Enabled = false;
+				ILayerManager layerMan = serviceFactory.GetService<IAppCore>().ExperimentWorkspace.LayerManager;
+				if (layerMan == null) return; 
+                
+                //invalidate layers that are removed.
+
+				var keys = cache.Keys.ToList();
+				foreach (ILayer layer in keys)
+				{
+					if (!layerMan.Layers.Contains(layer))
+					{
+						cache.Remove(layer);
+					}
+                    
+				}
+			});
+		}
+
+		void saveTimer_Elapsed(object sender, ElapsedEventArgs e)
+		{
+			bool lockTaken = false;
+			try
+			{
+				Monitor.Enter(saveQueue, ref lockTaken);
+				foreach (ILayer layer in saveQueue.Keys)
+				{
+					// A failing save leaves the whole queue in place, to be retried only after the
+					// next change restarts the timer.
+					configProvider.SaveLayerData(pluginGuid, layer, saveQueue[layer]);
+				}
+
+				saveQueue.Clear();
+			}
+			catch(Exception ex)
+			{
+				LOG.Write(ex, "Save timer elapsed failed",Log.SourceId.AppCore);
+			}
+			finally
+			{
+				if (lockTaken) Monitor.Exit(saveQueue);
+			}
+		}
+
+		/// <summary>
+		/// Queues the changed object for saving. Both timers restart even when the sender is no
+		/// longer cached.
+		/// </summary>
+		protected void acqParams_PropertyChanged(object sender, PropertyChangedEventArgs e)
+		{
+			bool lockTaken = false;
+			bool lockTaken2 = false;
+			try
+			{
+				ILayer layer = cache.FirstOrDefault(x => x.Value == sender).Key;
+
+				if (layer != null)
+				{
+					Monitor.Enter(saveQueue, ref lockTaken);
+					// Locks are taken as saveQueue then cache, while GetParameters takes cache
+					// then saveQueue; changing either order can change how they interleave.
+					Monitor.Enter(cache, ref lockTaken2);
+					if (!saveQueue.Keys.Contains(layer))
+						saveQueue.Add(layer, cache[layer]);
+					else saveQueue[layer] = cache[layer];
+				}
+
+				saveTimer.Stop();
+				saveTimer.Start();
+				invalidateCache.Stop();
+				invalidateCache.Start();
+			}
+			catch(Exception)
+			{ 
+				
+			}
+			finally
+			{
+				if (lockTaken2) Monitor.Exit(cache);
+				if (lockTaken) Monitor.Exit(saveQueue);
+			}
+		}
+		#region Private Methods
+		/// <summary>
+		/// Returns null for a null layer, and for a layer with no stored data unless
+		/// createIfNotExist is set. Each cached object is subscribed once, when first added.
+		/// </summary>
+		protected virtual T GetParameters(ILayer layer, bool createIfNotExist)
+		{
+			lock (cache)
+			{
+				if (layer == null)
+				{
+					return null;
+				}
+
+				if (!cache.Keys.Contains(layer))
+				{
+					T param = configProvider.GetLayerData<T>(pluginGuid, layer);
+
+					if (param == null)
+					{
+						if (createIfNotExist)
+						{
+							param = new T();
+							bool lockTaken = false;
+							try
+							{
+								Monitor.Enter(saveQueue, ref lockTaken);
+								if (!saveQueue.Keys.Contains(layer))
+								{
+									saveQueue.Add(layer, param);
+								}
+							}
+							finally
+							{
+								if (lockTaken) Monitor.Exit(saveQueue);
+							}
+							
+						}
+						else
+						{
+							return null;
+						}
+					}
+
+					cache.Add(layer, param);
+					param.PropertyChanged += acqParams_PropertyChanged;							
+				}
+
+				 return cache[layer];				
+			}
+		}
+		#endregion
+
+		#region ILayerDataCache<T> Members
+
+		public T GetOrCreateParameters(ILayer layer)
+		{
+			return GetParameters(layer, true);
+		}
+
+		public T GetParameters(ILayer layer)
+		{
+			return GetParameters(layer, false);
+		}
+
+		#endregion
+	}
+}
