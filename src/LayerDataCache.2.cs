@@ -1,8 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Linq; 
-using Rendario.Applications.Perseus.Common.Config;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using System.Threading; 
 using System.Collections.Generic;
 using System.Timers;
@@ -15,32 +15,42 @@ namespace Rendario.Applications.Perseus.Common.Manager
 	/// the last property change, and layers no longer in the layer manager are dropped from the
 	/// cache 5 seconds after that change too.
 	/// </summary>
-	public class LayerDataCache<T> : ILayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+	public partial class LayerDataCache<T> : ILayerDataCache<T> where T : class, INotifyPropertyChanged, new()
 	{
-		protected Dictionary<ILayer, T> cache;
-		protected Dictionary<ILayer, T> saveQueue;
 		protected IServiceFactory serviceFactory;
-
-		protected IConfigDataProvider configProvider;
-		protected Guid pluginGuid;
 
 		private System.Timers.Timer saveTimer;
 		private System.Timers.Timer invalidateCache; 
+		/// <summary>
+		/// Class constructor.
+		/// </summary>
 		public LayerDataCache(Guid pluginGuid, IServiceFactory serviceFactory)
 		{
 			this.pluginGuid = pluginGuid;
 			this.serviceFactory = serviceFactory;
 
-			cache = new Dictionary<ILayer, T>();
-			saveQueue = new Dictionary<ILayer, T>();
+			// get the services
+			configProvider = serviceFactory.GetService<IConfigurationProvider>();
+
+			var layerService = serviceFactory.GetService<ILayersManagerService>();
+			// The handler is attached in the constructor and never detached, so the services keep
+			// this cache alive for as long as they live.
+			layerService.LayerRemoved += new EventHandler<LayerEventArgs>(AnnotationLayerDataCache_LayerRemoved);
+
+			var applicationService = serviceFactory.GetService<IApplicationService>();
+			// A project change and application close both save and then empty the cache, because
+			// the cached layers belong to the project being left.
+			applicationService.CurrentProjectChanging += new EventHandler(SaveAllEvent);
+			applicationService.Closing += new EventHandler(SaveAllEvent);
+			// Before a project save the queue is written but the cache is kept, since the same
+			// project stays open.
+			applicationService.CurrentProjectWillBeSaved += new EventHandler(SaveAllNoCleanEvent);
 
 			saveTimer = new System.Timers.Timer(5000);
 			saveTimer.Elapsed += saveTimer_Elapsed;
 			// One-shot timer; it is restarted on each change, so rapid edits give one save.
 			saveTimer.AutoReset = false;
 
-            
-			configProvider = new CachingConfigXmlProvider(serviceFactory);
 
 			invalidateCache = new System.Timers.Timer(5000);
 			invalidateCache.Elapsed += new ElapsedEventHandler((sender, args) =>
@@ -73,7 +83,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 				{
 					// A failing save leaves the whole queue in place, to be retried only after the
 					// next change restarts the timer.
-					configProvider.SaveLayerData(pluginGuid, layer, saveQueue[layer]);
+					configProvider.StoreLayerData(pluginGuid, layer as ILayerPluginInfo, saveQueue[layer]);
 				}
 
 				saveQueue.Clear();
@@ -102,10 +112,10 @@ namespace Rendario.Applications.Perseus.Common.Manager
 
 				if (layer != null)
 				{
-					Monitor.Enter(saveQueue, ref lockTaken);
-					// Locks are taken as saveQueue then cache, while GetParameters takes cache
-					// then saveQueue; changing either order can change how they interleave.
+					// Locks are taken as cache then saveQueue, the order GetParameters takes them
+					// in, so the two cannot wait for each other.
 					Monitor.Enter(cache, ref lockTaken2);
+					Monitor.Enter(saveQueue, ref lockTaken);
 					if (!saveQueue.Keys.Contains(layer))
 						saveQueue.Add(layer, cache[layer]);
 					else saveQueue[layer] = cache[layer];

@@ -12,36 +12,11 @@ namespace Rendario.Applications.Perseus.Common.Manager
     /// Keeps one settings object per layer; the save queue holds only those changed or newly
     /// created since the last save, so unchanged layers are never written back.
     /// </summary>
-    public abstract class LayerDataCache<T> : ILayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+    public partial class LayerDataCache<T> : ILayerDataCache<T> where T : class, INotifyPropertyChanged, new()
     {
         protected readonly Guid pluginGuid;
 
         protected readonly IConfigurationProvider configProvider;
-
-        /// <summary>
-        /// Class constructor.
-        /// </summary>
-        protected LayerDataCache(Guid pluginGuid, IServiceFactory serviceFactory)
-        {
-            this.pluginGuid = pluginGuid;
-
-            // get the services
-            configProvider = serviceFactory.GetService<IConfigurationProvider>();
-
-            var layerService = serviceFactory.GetService<ILayersManagerService>();
-            // The handler is attached in the constructor and never detached, so the services keep
-            // this cache alive for as long as they live.
-            layerService.LayerRemoved += new EventHandler<LayerEventArgs>(AnnotationLayerDataCache_LayerRemoved);
-
-            var applicationService = serviceFactory.GetService<IApplicationService>();
-            // A project change and application close both save and then empty the cache, because
-            // the cached layers belong to the project being left.
-            applicationService.CurrentProjectChanging += new EventHandler(SaveAllEvent);
-            applicationService.Closing += new EventHandler(SaveAllEvent);
-            // Before a project save the queue is written but the cache is kept, since the same
-            // project stays open.
-            applicationService.CurrentProjectWillBeSaved += new EventHandler(SaveAllNoCleanEvent);
-        }
 
         void AnnotationLayerDataCache_LayerRemoved(object sender, LayerEventArgs e)
         {
@@ -107,18 +82,6 @@ namespace Rendario.Applications.Perseus.Common.Manager
             }
         }
 
-        public T GetOrCreateParameters(ILayer layer)
-        {
-            return GetParameters(layer, true);
-        }
-
-        public T GetParameters(ILayer layer)
-        {
-            return GetParameters(layer, false);
-        }
-
-        protected abstract T GetParameters(ILayer layer, bool createIfNotExist);
-
         protected Dictionary<ILayer, T> cache = new Dictionary<ILayer, T>();
         protected Dictionary<ILayer, T> saveQueue = new Dictionary<ILayer, T>();
 
@@ -140,23 +103,6 @@ namespace Rendario.Applications.Perseus.Common.Manager
                 // Clearing after the loop means the next save writes only objects changed since
                 // this one.
                 saveQueue.Clear();
-            }
-        }
-
-        /// <summary>
-        /// Event callback added to all of the objects so they get notified when they are changed.
-        /// </summary>
-        protected void acqParams_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            // The first change queues the object once; later changes find it already queued.
-            lock (saveQueue)
-            {
-                // this is first modification
-                if (!saveQueue.Values.Contains((T)sender))
-                {
-                    // add the layer
-                    saveQueue.Add(cache.FirstOrDefault(x => x.Value == sender).Key, (T)sender);
-                }
             }
         }
     }

@@ -454,8 +454,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
             }
             catch (Exception ex)
             {
-                // The message says reference image although this reads the guidance image.
-                StringBuilder msgSb = new StringBuilder("Cannot read definition of reference image");
+                StringBuilder msgSb = new StringBuilder("Cannot read definition of guidance image");
                 if (this.GuidanceImageGuid != Guid.Empty)
                     msgSb.Append(string.Format(" [{0}]", this.GuidanceImageGuid.ToString()));
 
