@@ -61,14 +61,17 @@ namespace Rendario.Applications.Perseus.Common.Manager
                 
                 //invalidate layers that are removed.
 
-				var keys = cache.Keys.ToList();
-				foreach (ILayer layer in keys)
+				lock (cache)
 				{
-					if (!layerMan.Layers.Contains(layer))
+					var keys = cache.Keys.ToList();
+					foreach (ILayer layer in keys)
 					{
-						cache.Remove(layer);
-					}
+						if (!layerMan.Layers.Contains(layer))
+						{
+							cache.Remove(layer);
+						}
                     
+					}
 				}
 			});
 		}
@@ -108,13 +111,13 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			bool lockTaken2 = false;
 			try
 			{
+				// Locks are taken as cache then saveQueue, the order GetParameters takes them
+				// in, so the two cannot wait for each other.
+				Monitor.Enter(cache, ref lockTaken2);
 				ILayer layer = cache.FirstOrDefault(x => x.Value == sender).Key;
 
 				if (layer != null)
 				{
-					// Locks are taken as cache then saveQueue, the order GetParameters takes them
-					// in, so the two cannot wait for each other.
-					Monitor.Enter(cache, ref lockTaken2);
 					Monitor.Enter(saveQueue, ref lockTaken);
 					if (!saveQueue.Keys.Contains(layer))
 						saveQueue.Add(layer, cache[layer]);

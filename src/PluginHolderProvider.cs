@@ -96,8 +96,9 @@ namespace Rendario.Applications.Perseus.Common.Manager
 					string newRefFileName = "ReferenceImage" + Path.GetExtension(refPluginImageDef.FilePath);
 					string newFileName = Path.Combine(folderDescription, newRefFileName);
 					// Copy must come before the FilePath reassignment, which still names the
-					// source file here.
-					File.Copy(fidDef.ReferenceImage.FilePath, newFileName, true);
+					// source file here; a definition loaded from this folder is already in place.
+					if (Path.GetFullPath(fidDef.ReferenceImage.FilePath) != Path.GetFullPath(newFileName))
+						File.Copy(fidDef.ReferenceImage.FilePath, newFileName, true);
 					refPluginImageDef.FilePath = newFileName;
 				}
 				
@@ -107,7 +108,8 @@ namespace Rendario.Applications.Perseus.Common.Manager
 				{
 					string newGuideFileName = "GuidanceImage" + Path.GetExtension(guidePluginImageDef.FilePath);
 					string newFileName = Path.Combine(folderDescription, newGuideFileName);
-					File.Copy(fidDef.GuidanceImage.FilePath, newFileName, true);
+					if (Path.GetFullPath(fidDef.GuidanceImage.FilePath) != Path.GetFullPath(newFileName))
+						File.Copy(fidDef.GuidanceImage.FilePath, newFileName, true);
 					guidePluginImageDef.FilePath = newFileName;
 				}
 			}

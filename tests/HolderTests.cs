@@ -145,6 +145,8 @@ namespace Tests
             Assert.Equal(0.8, ((PluginReferenceImageDefinition)storedFiducial.ReferenceImage).MatchingThreshold);
             Assert.Equal(Path.Combine(fiducialFolder, "ReferenceImage.png"), storedFiducial.ReferenceImage.FilePath);
             Assert.Equal(Path.Combine(fiducialFolder, "GuidanceImage.png"), storedFiducial.GuidanceImage.FilePath);
+            provider.SaveHolderDefinition(holder, stored, project);
+            Assert.Equal(Path.Combine(fiducialFolder, "GuidanceImage.png"), Fiducial(provider.GetHolderDefinition(holder, project)).GuidanceImage.FilePath);
 
             EditXml("<DefinitionVersion>1.0", "<DefinitionVersion>2.0");
             Assert.Equal(builtIn, Path.GetDirectoryName(Fiducial(provider.GetHolderDefinition(holder, project)).ReferenceImage.FilePath));

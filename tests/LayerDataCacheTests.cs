@@ -14,11 +14,26 @@ namespace Tests
     {
         private static readonly Guid plugin = ExamplePlugin.Guid;
         private readonly StandInHost host = new StandInHost();
-        private readonly LayerDataCache<ExampleLayerSettings> cache;
+        private readonly LockableCache cache;
 
         public LayerDataCacheTests()
         {
-            cache = new LayerDataCache<ExampleLayerSettings>(plugin, host);
+            cache = new LockableCache(host);
+        }
+
+        /// <summary>
+        /// Holds the cache's lock, as the kind-of-layer subclasses do while they use the cache.
+        /// </summary>
+        private class LockableCache : LayerDataCache<ExampleLayerSettings>
+        {
+            public LockableCache(StandInHost host) : base(plugin, host)
+            {
+            }
+
+            public void WhileLocked(Action action)
+            {
+                lock (cache) action();
+            }
         }
 
         private ExampleLayerSettings Stored(Layer layer)
@@ -101,6 +116,11 @@ namespace Tests
             keptSettings.Exposure = 4;
             Stopwatch watch = Stopwatch.StartNew();
             Assert.Null(Stored(kept));
+            cache.WhileLocked(() =>
+            {
+                Thread.Sleep(6000);
+                Assert.Same(goneSettings, cache.GetParameters(gone));
+            });
             while ((Stored(kept) == null || cache.GetParameters(gone) == goneSettings) && watch.Elapsed.TotalSeconds < 15)
                 Thread.Sleep(100);
 
