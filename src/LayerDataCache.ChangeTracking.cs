@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			var layerService = serviceFactory.GetService<ILayersManagerService>();
 			// The handler is attached in the constructor and never detached, so the services keep
 			// this cache alive for as long as they live.
-			layerService.LayerRemoved += new EventHandler<LayerEventArgs>(AnnotationLayerDataCache_LayerRemoved);
+			layerService.LayerRemoved += new EventHandler<LayerEventArgs>(layerService_LayerRemoved);
 
 			var applicationService = serviceFactory.GetService<IApplicationService>();
 			// A project change and application close both save and then empty the cache, because
@@ -107,18 +107,18 @@ namespace Rendario.Applications.Perseus.Common.Manager
 		/// </summary>
 		protected void acqParams_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			bool lockTaken = false;
-			bool lockTaken2 = false;
+			bool saveQueueLockTaken = false;
+			bool cacheLockTaken = false;
 			try
 			{
 				// Locks are taken as cache then saveQueue, the order GetParameters takes them
 				// in, so the two cannot wait for each other.
-				Monitor.Enter(cache, ref lockTaken2);
+				Monitor.Enter(cache, ref cacheLockTaken);
 				ILayer layer = cache.FirstOrDefault(x => x.Value == sender).Key;
 
 				if (layer != null)
 				{
-					Monitor.Enter(saveQueue, ref lockTaken);
+					Monitor.Enter(saveQueue, ref saveQueueLockTaken);
 					if (!saveQueue.Keys.Contains(layer))
 						saveQueue.Add(layer, cache[layer]);
 					else saveQueue[layer] = cache[layer];
@@ -135,8 +135,8 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			}
 			finally
 			{
-				if (lockTaken2) Monitor.Exit(cache);
-				if (lockTaken) Monitor.Exit(saveQueue);
+				if (cacheLockTaken) Monitor.Exit(cache);
+				if (saveQueueLockTaken) Monitor.Exit(saveQueue);
 			}
 		}
 		#region Private Methods

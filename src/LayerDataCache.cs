@@ -18,7 +18,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 
         protected readonly IConfigurationProvider configProvider;
 
-        void AnnotationLayerDataCache_LayerRemoved(object sender, LayerEventArgs e)
+        void layerService_LayerRemoved(object sender, LayerEventArgs e)
         {
             if (e.Layer != null)
             {

@@ -81,11 +81,11 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			String projectHolderDefinitionFilename = DetermineHolderDefinitionProjectFilename(holder, projectHolderDefinitionPath);
 			EnsureDirectoryExists(Path.GetDirectoryName(projectHolderDefinitionFilename));
 
-			//save the images under a folderDescription.
+			//save the images under the fiducial folder.
 			foreach (var fidDef in holderDefinition.FiducialDefinitions.Values)
 			{
-				string folderDescription = Path.Combine(projectHolderDefinitionPath, fidDef.FiducialGuid.ToString());
-				Directory.CreateDirectory(folderDescription);
+				string fiducialFolder = Path.Combine(projectHolderDefinitionPath, fidDef.FiducialGuid.ToString());
+				Directory.CreateDirectory(fiducialFolder);
 				
 				//save reference images
 				var refPluginImageDef = fidDef.ReferenceImage as PluginReferenceImageDefinition;
@@ -94,7 +94,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 					// The file name is fixed per fiducial folder, so saving again overwrites the
 					// earlier copy; only the extension comes from the source.
 					string newRefFileName = "ReferenceImage" + Path.GetExtension(refPluginImageDef.FilePath);
-					string newFileName = Path.Combine(folderDescription, newRefFileName);
+					string newFileName = Path.Combine(fiducialFolder, newRefFileName);
 					// Copy must come before the FilePath reassignment, which still names the
 					// source file here; a definition loaded from this folder is already in place.
 					if (Path.GetFullPath(fidDef.ReferenceImage.FilePath) != Path.GetFullPath(newFileName))
@@ -107,18 +107,18 @@ namespace Rendario.Applications.Perseus.Common.Manager
 				if (guidePluginImageDef != null)
 				{
 					string newGuideFileName = "GuidanceImage" + Path.GetExtension(guidePluginImageDef.FilePath);
-					string newFileName = Path.Combine(folderDescription, newGuideFileName);
+					string newFileName = Path.Combine(fiducialFolder, newGuideFileName);
 					if (Path.GetFullPath(fidDef.GuidanceImage.FilePath) != Path.GetFullPath(newFileName))
 						File.Copy(fidDef.GuidanceImage.FilePath, newFileName, true);
 					guidePluginImageDef.FilePath = newFileName;
 				}
 			}
 			
-			IPluginHolderDefinition holdeDef = holderDefinition as IPluginHolderDefinition;
+			IPluginHolderDefinition pluginHolderDefinition = holderDefinition as IPluginHolderDefinition;
 			// The source XML keeps its own file name in the project folder, next to the .dat file.
-			if (holdeDef != null && !string.IsNullOrEmpty(holdeDef.OriginalDefinitionXmlFilePath))
+			if (pluginHolderDefinition != null && !string.IsNullOrEmpty(pluginHolderDefinition.OriginalDefinitionXmlFilePath))
 			{
-				File.Copy(holdeDef.OriginalDefinitionXmlFilePath, Path.Combine(projectHolderDefinitionPath, Path.GetFileName(holdeDef.OriginalDefinitionXmlFilePath)), true);
+				File.Copy(pluginHolderDefinition.OriginalDefinitionXmlFilePath, Path.Combine(projectHolderDefinitionPath, Path.GetFileName(pluginHolderDefinition.OriginalDefinitionXmlFilePath)), true);
 			}
 			// FileMode.Create truncates any earlier project copy.
 			using (Stream stream = GetStream(projectHolderDefinitionFilename, FileMode.Create))
@@ -162,11 +162,11 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			IHolderDefinition holderDefinition = null;
 
 			string filename = DetermineHolderDefinitionFilename(holder);
-			string containerDefinitionPath = Path.Combine(holderDefinitionFolderPath, filename);
-			if (File.Exists(containerDefinitionPath))
+			string holderDefinitionPath = Path.Combine(holderDefinitionFolderPath, filename);
+			if (File.Exists(holderDefinitionPath))
 			{
-				// load the container from the location
-				holderDefinition = LoadHolderDefinition(containerDefinitionPath);
+				// load the holder definition from the location
+				holderDefinition = LoadHolderDefinition(holderDefinitionPath);
 			}
             		
 			return holderDefinition;
@@ -192,20 +192,20 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			{
 				foreach (var curFidDefinition in holderDefinition.FiducialDefinitions.Values)
 				{
-					string folderDescription = Path.Combine(projectHolderDefinitionPath, curFidDefinition.FiducialGuid.ToString());
+					string fiducialFolder = Path.Combine(projectHolderDefinitionPath, curFidDefinition.FiducialGuid.ToString());
 					
 					var refPluginImageDef = curFidDefinition.ReferenceImage as PluginReferenceImageDefinition;
 					if (refPluginImageDef != null)
 					{
 						string fileName = Path.GetFileName(refPluginImageDef.FilePath);
-						refPluginImageDef.FilePath = Path.Combine(folderDescription, fileName);
+						refPluginImageDef.FilePath = Path.Combine(fiducialFolder, fileName);
 					}
 					
 					var guidePluginImageDef = curFidDefinition.GuidanceImage as PluginGuidanceImageDefinition;
 					if (guidePluginImageDef != null)
 					{
 						string fileName = Path.GetFileName(guidePluginImageDef.FilePath);
-						guidePluginImageDef.FilePath = Path.Combine(folderDescription, fileName);
+						guidePluginImageDef.FilePath = Path.Combine(fiducialFolder, fileName);
 					}
 				}
 			}
