@@ -15,17 +15,9 @@ namespace Rendario.Applications.Perseus.Common.Manager
 		private double progress;
 		private string currentActivityDescription;
 
-		#region IPreviewImageEngine Members
-
 		public abstract Guid EngineGuid { get; }
 
-		#region ICameraJobEngine Members
-
 		protected abstract void AcquireCurrentJob();
-
-		#endregion
-
-		#endregion
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="JobEngineBase"/> class.

@@ -184,13 +184,9 @@ namespace Rendario.Applications.Perseus.Common.Manager
         public Version DefinitionVersion { get; private set; }
 
         /// <summary>
-        /// Kept so derived types can pass the holder-wide parameters to fiducials that define none
-        /// of their own.
+        /// Used to store global camera parameters, passed to fiducials that define none of their own.
         /// </summary>
         [DataMember]
-        /// <summary>
-        /// Used to store global cameraparameters.
-        /// </summary>
         private T globalFiducialParameters;
 
         // path of the folder which should include the definition XML file, images as well as the parameters file(s)

@@ -184,7 +184,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 			using (Stream stream = GetStream(projectHolderDefinitionFilename, FileMode.Open))
 			{
 				if (stream != null)
-					holderDefinition = (T)RENDARIO.Applications.Common.Utils.DataContractSerializer.Deserialize<T>(stream);
+					holderDefinition = RENDARIO.Applications.Common.Utils.DataContractSerializer.Deserialize<T>(stream);
 			}
 
 			//we need to update the reference and guidance image paths. 
@@ -215,7 +215,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 		
 		protected IHolderDefinition LoadHolderDefinition(Stream stream)
 		{
-			return (T)RENDARIO.Applications.Common.Utils.DataContractSerializer.Deserialize<T>(stream);
+			return RENDARIO.Applications.Common.Utils.DataContractSerializer.Deserialize<T>(stream);
 		}
 		
 		protected void SaveHolderDefinition(IHolderDefinition holderDefinition, Stream stream)

@@ -10,7 +10,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
 	/// Variant that only caches layers that are ITileLayer; other layers get null and are never
 	/// cached.
 	/// </summary>
-	public class TileLayerDataCache<T> : LayerDataCache<T>, Rendario.Applications.Perseus.Common.Manager.ITileLayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+	public class TileLayerDataCache<T> : LayerDataCache<T>, ITileLayerDataCache<T> where T : class, INotifyPropertyChanged, new()
 	{
 		public TileLayerDataCache(Guid pluginGuid, IServiceFactory serviceFactory)
 			: base(pluginGuid, serviceFactory)
