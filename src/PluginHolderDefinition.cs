@@ -244,7 +244,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
                 FiducialParameters = ReadAcquisitionParameters(acqParametersNode, holderFiducialParameters);
 
                 // read the reference image definition
-                XmlNode referenceImageDefinition = definitionNode.SelectSingleNode("ReferenceImage");
+                XmlNode referenceImageDefinition = definitionNode.SelectSingleNode(PluginReferenceImageDefinition.FiducialReferenceImageName);
 
                 // Missing reference image fails the fiducial, and so the whole holder definition.
                 if (referenceImageDefinition == null)
@@ -253,7 +253,7 @@ namespace Rendario.Applications.Perseus.Common.Manager
                 this.ReferenceImage = new PluginReferenceImageDefinition(referenceImageDefinition, this.FiducialGuid, holderDefinitionFolderPath);
 
                 // read the guidance image definition
-                XmlNode guidanceImageDefinition = definitionNode.SelectSingleNode("GuidanceImage");
+                XmlNode guidanceImageDefinition = definitionNode.SelectSingleNode(PluginGuidanceImageDefinition.FiducialGuidanceImageName);
 
                 if (guidanceImageDefinition == null)
                     this.GuidanceImage = null;
